@@ -493,12 +493,8 @@ namespace GPALRestAPI
 
                 ShowFirstRunNotification();
 
-                IntPtr inHandle = GetStdHandle(STD_INPUT_HANDLE);
-                IntPtr outHandle = GetStdHandle(STD_OUTPUT_HANDLE);
-                SafeFileHandle stdinHandle = new SafeFileHandle(inHandle, false);
-                SafeFileHandle stdoutHandle = new SafeFileHandle(outHandle, false);
-                _stdin = new FileStream(stdinHandle, FileAccess.Read);
-                _stdout = new FileStream(stdoutHandle, FileAccess.Write);
+                _stdin = reader.BaseStream;
+                _stdout = stdout;
 
                 Console.CancelKeyPress += Console_CancelKeyPress;
 
@@ -673,7 +669,7 @@ namespace GPALRestAPI
                         File.AppendAllText(CrashLogPath, $"{DateTime.Now}: access denied on localhost:{_listenPort}\n{error.StackTrace}\n\n");
                         KillProcess(Process.GetCurrentProcess().ProcessName);
                     }
-                    catch (HttpListenerException) // port in use - expected during the port scan - try next port
+                    catch (Exception error) when (error is HttpListenerException || error is SocketException) // port in use - expected during the port scan - try next port
                     {
                         try { listener?.Close(); } catch { }
                         listener = null;
@@ -1168,7 +1164,7 @@ namespace GPALRestAPI
             string resource = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith("controller.html", StringComparison.OrdinalIgnoreCase));
             if (string.IsNullOrEmpty(resource))
             {
-                Console.WriteLine("The controller page is missing from this build. Check that Controller/controller.html is included as an EmbeddedResource.");
+                Console.Error.WriteLine("The controller page is missing from this build. Check that Controller/controller.html is included as an EmbeddedResource.");
             }
             else
             {
