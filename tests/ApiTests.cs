@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using Xunit;
+
+public class ApiTests : IClassFixture<Server>
+{
+    private readonly Host _host;
+
+    public ApiTests(Server host) { _host = host; }
+
+    [Fact]
+    public void StatusSaysTheServerIsRunning()
+    {
+        Assert.Equal("Server is running", _host.Text("status"));
+    }
+
+    [Fact]
+    public void OtherCommandsAreRelayedToTheExtensionAndItsAnswerReturned()
+    {
+        Assert.Equal("get-current-url", (string)JsonNode.Parse(_host.Text("get-current-url"))["message"]);
+        JsonNode posted = JsonNode.Parse(_host.Text("goto", "{\"url\":\"http://example.test/\"}"));
+        Assert.Equal("goto", (string)posted["message"]);
+        Assert.Equal("http://example.test/", (string)posted["data"]["url"]);
+    }
+
+    [Fact]
+    public void UploadHandsTheFileToTheExtension()
+    {
+        string file = Path.Combine(_host.Folder, "note.txt");
+        File.WriteAllText(file, "hello");
+        Assert.Equal(HttpStatusCode.OK, _host.Call("upload", $"{{\"uploadPath\":\"{file}\",\"css\":\"#file\"}}").StatusCode);
+        JsonNode data = _host.Next("upload")["data"];
+        Assert.Equal("#file", (string)data["css"]);
+        Assert.Equal("note.txt", (string)data["path"]);
+        Assert.Equal("text/plain", (string)data["contentType"]);
+        Assert.Equal("aGVsbG8=", (string)data["content"]);
+
+        Assert.Equal(HttpStatusCode.BadRequest, _host.Call("upload", "{\"uploadPath\":\"/no/such/file\"}").StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, _host.Call("upload", "{not json").StatusCode);
+    }
+
+    [Fact]
+    public void EnvKeysComeFromTheEnvironment()
+    {
+        Assert.Equal("key-for-tests", _host.Text("ANTKEY"));
+    }
+
+    [Fact]
+    public void AnAccessCodeIsHandedOverOnce()
+    {
+        Assert.Equal(HttpStatusCode.OK, _host.Call("access-token?code=abc%2F1&scope=mail").StatusCode);
+        JsonNode held = JsonNode.Parse(_host.Text("get-access-token"));
+        Assert.Equal("abc/1", (string)held["code"]);
+        Assert.Equal("mail", (string)held["scope"]);
+        Assert.Equal("", (string)JsonNode.Parse(_host.Text("get-access-token"))["code"]);
+    }
+
+    [Fact]
+    public void OpenLanGivesTheNetshCommandsForThePort()
+    {
+        var lan = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(each => OperationalStatus.Up == each.OperationalStatus && NetworkInterfaceType.Loopback != each.NetworkInterfaceType)
+            .SelectMany(each => each.GetIPProperties().UnicastAddresses)
+            .Select(each => each.Address).Where(each => AddressFamily.InterNetwork == each.AddressFamily && !IPAddress.IsLoopback(each));
+        var answer = _host.Call("openlan");
+        if (!lan.Any())
+        {
+            Assert.Equal(HttpStatusCode.NotFound, answer.StatusCode);
+            return;
+        }
+        string commands = answer.Content.ReadAsStringAsync().Result;
+        Assert.Contains($"netsh http add urlacl url=http://{lan.First()}:{_host.Port}/ user=Everyone", commands);
+        Assert.Contains($"localport={_host.Port} profile=private", commands);
+    }
+
+    [Fact]
+    public void ProcessIdAndDiscourteousPaths()
+    {
+        Assert.Equal(_host.Process.Id.ToString(), _host.Text("process-id"));
+        Assert.Equal(HttpStatusCode.NotFound, _host.Call("robots.txt").StatusCode);
+    }
+}
