@@ -84,4 +84,15 @@ public class ApiTests : IClassFixture<Server>
         Assert.Equal(_host.Process.Id.ToString(), _host.Text("process-id"));
         Assert.Equal(HttpStatusCode.NotFound, _host.Call("robots.txt").StatusCode);
     }
+
+    [Fact]
+    public void HelpListsTheCommandsByWhatAnswersThem()
+    {
+        string help = _host.Text("help");
+        Assert.True(help.IndexOf("GPALRestAPI commands") < help.IndexOf("GET  /status") && help.IndexOf("GET  /status") < help.IndexOf("OttoMagic commands"));
+        Assert.True(help.IndexOf("OttoMagic commands") < help.IndexOf("POST /left-click"));
+        Assert.Contains("  uploadPath* - ", help);
+        Assert.Contains("  elementId - ", help);
+        Assert.Contains("  (Give css or xpath, not both.)", help);
+    }
 }
