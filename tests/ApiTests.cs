@@ -95,4 +95,13 @@ public class ApiTests : IClassFixture<Server>
         Assert.Contains("  elementId - ", help);
         Assert.Contains("  (Give css or xpath, not both.)", help);
     }
+
+    [Fact]
+    public void ControllerServesItsPage()
+    {
+        var answer = _host.Call("controller");
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        Assert.Equal("text/html", answer.Content.Headers.ContentType.MediaType);
+        Assert.Contains("openlan", answer.Content.ReadAsStringAsync().Result);
+    }
 }
