@@ -24,13 +24,17 @@ public class Host : IDisposable
     private readonly StringBuilder _errors = new StringBuilder();
     private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-    // A new folder unless one is given: the first-run marker and ports-in-use.log live beside the exe.
+    // A new copy of the build unless a folder is given: the first-run marker and ports-in-use.log live beside the exe.
     public Host(int port, string folder = null)
     {
-        Folder = folder ?? Directory.CreateTempSubdirectory("gpal-").FullName;
-        foreach (string file in Directory.GetFiles(Built).Where(each => !each.EndsWith(".firstrun_notified") && !each.EndsWith(".log")))
+        Folder = folder;
+        if (null == Folder)
         {
-            File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)), true);
+            Folder = Directory.CreateTempSubdirectory("gpal-").FullName;
+            foreach (string file in Directory.GetFiles(Built).Where(each => !each.EndsWith(".firstrun_notified") && !each.EndsWith(".log")))
+            {
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            }
         }
         var start = new ProcessStartInfo("mono", $"\"{Path.Combine(Folder, "GPALRestAPI.exe")}\" {port}")
         {
