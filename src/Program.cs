@@ -80,6 +80,7 @@ namespace GPALRestAPI
 
         // One caller at a time reaches the browser: the extension answers each message in turn.
         private static readonly object _relayGate = new object();
+        private static readonly object _stdoutGate = new object();
         private static volatile bool _relayPending = false;
         private static string _relayReply = null;
         private static readonly AutoResetEvent _relayAnswered = new AutoResetEvent(false);
@@ -931,9 +932,12 @@ namespace GPALRestAPI
                 Stream outStream = _stdout;
                 if (outStream == null) return;
 
-                outStream.Write(sizeArray, 0, 4);
-                outStream.Write(bytes, 0, bytes.Length);
-                outStream.Flush();
+                lock (_stdoutGate) // an upload may be sent while a relay is - each message's length and body stay together
+                {
+                    outStream.Write(sizeArray, 0, 4);
+                    outStream.Write(bytes, 0, bytes.Length);
+                    outStream.Flush();
+                }
             }
             // Pipe is closed/broken — extension disconnected, don't crash
             // the listener thread over it.

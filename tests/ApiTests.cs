@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Xunit;
 
 public class ApiTests : IClassFixture<Server>
@@ -39,6 +40,17 @@ public class ApiTests : IClassFixture<Server>
         Assert.Equal("note.txt", (string)data["path"]);
         Assert.Equal("text/plain", (string)data["contentType"]);
         Assert.Equal("aGVsbG8=", (string)data["content"]);
+
+        // Uploads sent at once reach the extension whole, each in its own message.
+        string big = Path.Combine(_host.Folder, "big.bin");
+        File.WriteAllBytes(big, new byte[1 << 22]);
+        var sent = Enumerable.Range(0, 8) // each on a thread of its own, so that they are all sent at once
+            .Select(_ => Task.Factory.StartNew(() => _host.Call("upload", $"{{\"uploadPath\":\"{big}\"}}"), TaskCreationOptions.LongRunning)).ToArray();
+        for (int each = 0; each < sent.Length; each++)
+        {
+            Assert.Equal(1 << 22, Convert.FromBase64String((string)_host.Next("upload")["data"]["content"]).Length);
+        }
+        Assert.All(sent, each => Assert.Equal(HttpStatusCode.OK, each.Result.StatusCode));
 
         Assert.Equal(HttpStatusCode.BadRequest, _host.Call("upload", "{\"uploadPath\":\"/no/such/file\"}").StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, _host.Call("upload", "{not json").StatusCode);
