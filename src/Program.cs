@@ -327,6 +327,14 @@ namespace GPALRestAPI
                 && (claimed.IsLoopback || (claimed.Host == reached.Host && claimed.Port == reached.Port));
         }
 
+        // A page of another site: the browser names it in Origin or, where it sends no Origin (a plain GET),
+        // marks the request cross-site. Such a page must not drive the browser through the extension.
+        private static bool FromAnotherSite(HttpListenerRequest request)
+        {
+            return (null != request.Headers["Origin"] && !IsOwnOrigin(request.Headers["Origin"], request.Url))
+                || "cross-site" == request.Headers["Sec-Fetch-Site"];
+        }
+
         private static string McpAnswer(JObject call)
         {
             JToken id = call["id"];
@@ -413,7 +421,12 @@ namespace GPALRestAPI
             }
             else
             {
-                HttpWebRequest client = (HttpWebRequest)WebRequest.Create("http://localhost:" + _listenPort + "/" + endpoint.Name);
+                // A GET takes its arguments as query parameters.
+                string query = "get" == endpoint.Method && !noArguments
+                    ? "?" + string.Join("&", arguments.Properties().Select(each => Uri.EscapeDataString(each.Name) + "="
+                        + Uri.EscapeDataString(JTokenType.String == each.Value.Type ? (string)each.Value : each.Value.ToString(Formatting.None))))
+                    : string.Empty;
+                HttpWebRequest client = (HttpWebRequest)WebRequest.Create("http://localhost:" + _listenPort + "/" + endpoint.Name + query);
                 client.Method = endpoint.Method.ToUpper();
                 client.Timeout = RelayTimeoutMs + 5000;
                 client.ReadWriteTimeout = RelayTimeoutMs + 5000;
@@ -964,6 +977,9 @@ namespace GPALRestAPI
                 case "status":
                     SendRestResponse(response, HttpStatusCode.OK, "Server is running");
                     break;
+                case "upload" when FromAnotherSite(request):
+                    SendRestResponse(response, HttpStatusCode.Forbidden, "Origin not allowed");
+                    break;
                 case "upload":
                     requestBody = new StreamReader(request.InputStream).ReadToEnd();
                     dynamic parsed;
@@ -1081,9 +1097,15 @@ namespace GPALRestAPI
                     SendRestResponse(response, System.Net.HttpStatusCode.OK, Process.GetCurrentProcess().Id + "");
                     break;
                 default:
-                    if ("GET" == context.Request.HttpMethod)
+                    if (FromAnotherSite(request))
                     {
-                        RelayToExtension(context, path, null);
+                        SendRestResponse(response, HttpStatusCode.Forbidden, "Origin not allowed");
+                    }
+                    else if ("GET" == context.Request.HttpMethod)
+                    {
+                        // The query parameters are the command's data, as a POST's body is.
+                        NameValueCollection query = ParseQueryString(context.Request.Url.Query);
+                        RelayToExtension(context, path, 0 == query.Count ? null : JsonConvert.SerializeObject(query.AllKeys.ToDictionary(key => key, key => query[key])));
                     }
                     else if ("POST" == context.Request.HttpMethod)
                     {

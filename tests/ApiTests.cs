@@ -27,6 +27,11 @@ public class ApiTests : IClassFixture<Server>
         JsonNode posted = JsonNode.Parse(_host.Text("goto", "{\"url\":\"http://example.test/\"}"));
         Assert.Equal("goto", (string)posted["message"]);
         Assert.Equal("http://example.test/", (string)posted["data"]["url"]);
+        Assert.Equal("a b", (string)JsonNode.Parse(_host.Text("get-page-source?css=a%20b"))["data"]["css"]);
+
+        // The controller page's own origin may send commands; a page of another site may not.
+        Assert.Equal(HttpStatusCode.OK, _host.Call("goto", "{\"url\":\"http://example.test/\"}", $"http://localhost:{_host.Port}").StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, _host.Call("goto", "{\"url\":\"http://example.test/\"}", "http://elsewhere.test").StatusCode);
     }
 
     [Fact]

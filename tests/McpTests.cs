@@ -38,6 +38,8 @@ public class McpTests : IClassFixture<Server>
         JsonNode text = Rpc("tools/call", "{\"name\":\"left-click\",\"arguments\":{\"css\":\"#go\"}}")["result"];
         Assert.False((bool)text["isError"]);
         Assert.Equal("#go", (string)JsonNode.Parse((string)text["content"][0]["text"])["data"]["css"]);
+        JsonNode onlyGet = Rpc("tools/call", "{\"name\":\"get-current-url\",\"arguments\":{\"tab\":\"a&b\"}}")["result"];
+        Assert.Equal("a&b", (string)JsonNode.Parse((string)onlyGet["content"][0]["text"])["data"]["tab"]);
 
         JsonNode image = Rpc("tools/call", "{\"name\":\"capture-visible-tab\"}")["result"]["content"][0];
         Assert.Equal("image", (string)image["type"]);
