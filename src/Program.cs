@@ -1025,6 +1025,9 @@ namespace GPALRestAPI
                     SendNativeMessageToExtension("upload", injectionJson);
                     SendRestResponse(response, HttpStatusCode.OK, JsonConvert.SerializeObject(new { result = "file_sent_to_extension", uploadPath }));
                     break;
+                case @"ANTKEY" or @"XAIKEY" or @"OPENAIKEY" or "get-access-token" when !request.IsLocal:
+                    SendRestResponse(response, HttpStatusCode.Forbidden, "Answered on this machine only");
+                    break;
                 case @"ANTKEY" or @"XAIKEY" or @"OPENAIKEY":
                     string keyValue = Environment.GetEnvironmentVariable(path, EnvironmentVariableTarget.Process)
                         ?? Environment.GetEnvironmentVariable(path, EnvironmentVariableTarget.User)

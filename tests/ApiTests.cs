@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -65,7 +67,28 @@ public class ApiTests : IClassFixture<Server>
     public void EnvKeysComeFromTheEnvironment()
     {
         Assert.Equal("key-for-tests", _host.Text("ANTKEY"));
+
+        // A client of another address, as one on the LAN is, gets no key.
+        IPAddress lan = LanAddresses().FirstOrDefault();
+        if (null == lan) return;
+        var fromElsewhere = new SocketsHttpHandler
+        {
+            ConnectCallback = async (context, token) =>
+            {
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+                await socket.ConnectAsync(context.DnsEndPoint, token);
+                return new NetworkStream(socket, true);
+            },
+        };
+        using var client = new HttpClient(fromElsewhere);
+        Assert.Equal(HttpStatusCode.Forbidden, client.GetAsync($"http://{lan}:{_host.Port}/ANTKEY").Result.StatusCode);
     }
+
+    private static IEnumerable<IPAddress> LanAddresses() => NetworkInterface.GetAllNetworkInterfaces()
+        .Where(each => OperationalStatus.Up == each.OperationalStatus && NetworkInterfaceType.Loopback != each.NetworkInterfaceType)
+        .SelectMany(each => each.GetIPProperties().UnicastAddresses)
+        .Select(each => each.Address).Where(each => AddressFamily.InterNetwork == each.AddressFamily && !IPAddress.IsLoopback(each));
 
     [Fact]
     public void AnAccessCodeIsHandedOverOnce()
@@ -80,10 +103,7 @@ public class ApiTests : IClassFixture<Server>
     [Fact]
     public void OpenLanGivesTheNetshCommandsForThePort()
     {
-        var lan = NetworkInterface.GetAllNetworkInterfaces()
-            .Where(each => OperationalStatus.Up == each.OperationalStatus && NetworkInterfaceType.Loopback != each.NetworkInterfaceType)
-            .SelectMany(each => each.GetIPProperties().UnicastAddresses)
-            .Select(each => each.Address).Where(each => AddressFamily.InterNetwork == each.AddressFamily && !IPAddress.IsLoopback(each));
+        var lan = LanAddresses();
         var answer = _host.Call("openlan");
         if (!lan.Any())
         {
