@@ -1076,6 +1076,7 @@ namespace GPALRestAPI
                     NameValueCollection qs = ParseQueryString(context.Request.Url.Query);
                     _pendingAuthCode = qs["code"];
                     _pendingAuthScope = qs["scope"];
+                    timer?.Dispose();
                     timer = new System.Threading.Timer(_ =>
                     {
                         if (!string.IsNullOrEmpty(_pendingAuthCode))
@@ -1149,7 +1150,7 @@ namespace GPALRestAPI
         {
             foreach (Process process in Process.GetProcessesByName(processName))
             {
-                if (Process.GetCurrentProcess() != process)
+                if (Process.GetCurrentProcess().Id != process.Id)
                 {
                     process.Kill();
                 }
