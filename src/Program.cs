@@ -598,10 +598,9 @@ namespace GPALRestAPI
             try
             {
                 string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-                const string aumid = "DaltaVo.GPALRestAPI";
 
                 using (var key = Registry.CurrentUser.CreateSubKey(
-                    @"Software\Classes\AppUserModelId\" + aumid))
+                    @"Software\Classes\AppUserModelId\" + ToastAppId))
                 {
                     key.SetValue("DisplayName", "GPAL REST API");
                     key.SetValue("IconUri", Path.Combine(dir, "gpal-logo.png"));
