@@ -528,24 +528,24 @@ namespace GPALRestAPI
             Exception ex = (Exception)args.ExceptionObject;
 
             // Prefer the first frame that carries source information.
-            var ST = new StackTrace(ex, true);
-            var frames = ST.GetFrames();
+            var trace = new StackTrace(ex, true);
+            var frames = trace.GetFrames();
 
-            var Frame = frames?.FirstOrDefault(f => f.GetFileName() != null) ?? ST.GetFrame(0);
+            var frame = frames?.FirstOrDefault(f => f.GetFileName() != null) ?? trace.GetFrame(0);
 
-            string file = Frame?.GetFileName() ?? "";
+            string file = frame?.GetFileName() ?? "";
             if (!string.IsNullOrEmpty(file)) file = Path.GetFileName(file);
-            int line = Frame?.GetFileLineNumber() ?? 0;
-            string method = Frame?.GetMethod()?.Name ?? "Unknown";
-            string cls = Frame?.GetMethod()?.DeclaringType?.Name ?? "Unknown";
+            int line = frame?.GetFileLineNumber() ?? 0;
+            string method = frame?.GetMethod()?.Name ?? "Unknown";
+            string cls = frame?.GetMethod()?.DeclaringType?.Name ?? "Unknown";
 
-            string Detail = string.IsNullOrEmpty(file)
+            string detail = string.IsNullOrEmpty(file)
                 ? $"{cls}.{method} | 0x{ex.HResult:X8}"
                 : $"{file}:{line} {cls}.{method} | 0x{ex.HResult:X8}";
 
-            ShowNotification($"CRASH - check [{CrashLogPath}]", Detail, NotificationType.Information);
+            ShowNotification($"CRASH - check [{CrashLogPath}]", detail, NotificationType.Information);
             File.AppendAllText(CrashLogPath,
-                $"{DateTime.Now}: {Detail}\n\n");
+                $"{DateTime.Now}: {detail}\n\n");
         }
 
         public static List<string> GetActiveIPv4Addresses()
@@ -611,7 +611,7 @@ namespace GPALRestAPI
         private static void StartRestServer()
         {
             List<string> ips = GetActiveIPv4Addresses();
-            List<string> Prefixed = new List<string>();
+            List<string> prefixes = new List<string>();
             int currentPort = int.TryParse(_listenPort, out int start) ? start : 3000;
 
             while (65535 > currentPort)
@@ -625,15 +625,15 @@ namespace GPALRestAPI
                     {
 
                         listener = new HttpListener();
-                        Prefixed.Clear();
+                        prefixes.Clear();
                         listener.Prefixes.Add("http://localhost:" + _listenPort + "/");
-                        Prefixed.Add("http://localhost:" + _listenPort + "/");
+                        prefixes.Add("http://localhost:" + _listenPort + "/");
                         if (!localHostOnly)
                         {
                             foreach (string ip in ips)
                             {
                                 listener.Prefixes.Add("http://" + ip + ":" + _listenPort + "/");
-                                Prefixed.Add("http://" + ip + ":" + _listenPort + "/");
+                                prefixes.Add("http://" + ip + ":" + _listenPort + "/");
                             }
                         }
                         listener.Start();
@@ -671,7 +671,7 @@ namespace GPALRestAPI
                     catch (HttpListenerException error) when (5 == error.ErrorCode
                         && !localHostOnly) // ERROR_ACCESS_DENIED , so retry with localhost only
                     {
-                        Prefixed.Clear();
+                        prefixes.Clear();
                         StopServer();
                         localHostOnly = true; // Only localhost
                         continue;
@@ -1011,7 +1011,7 @@ namespace GPALRestAPI
 
                     string base64 = Convert.ToBase64String(fileBytes);
 
-                    var Injection = new
+                    var injection = new
                     {
                         css = elementId,
                         path = System.IO.Path.GetFileName(uploadPath),
@@ -1020,7 +1020,7 @@ namespace GPALRestAPI
                         fullPath = uploadPath
                     };
 
-                    string injectionJson = JsonConvert.SerializeObject(Injection);
+                    string injectionJson = JsonConvert.SerializeObject(injection);
                     SendNativeMessageToExtension("upload", injectionJson);
                     SendRestResponse(response, HttpStatusCode.OK, JsonConvert.SerializeObject(new { result = "file_sent_to_extension", uploadPath }));
                     break;
